@@ -35,7 +35,7 @@ public sealed class PatLeaseClient : IPatLeaseClient
         var wire = new PatIssueWire(
             string.IsNullOrWhiteSpace(request.MachineId) ? null : request.MachineId,
             request.ChildScopes is { Length: > 0 } ? request.ChildScopes : null,
-            request.Audience,
+            string.IsNullOrWhiteSpace(request.Audience) ? null : request.Audience,
             request.Label,
             request.LifetimeSeconds,
             string.IsNullOrWhiteSpace(request.ActorRole) ? null : request.ActorRole.Trim(),
