@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace PriroTec.Pat.Lease;
 
 /// <summary>
-/// mint + revoke über <c>/identity/pat</c>.
-/// Parent-Aufrufer authentifiziert sich per Bearer mit seinem EIGENEN PAT. Zarf <c>{"Succeeded","Result","Code","Message"}</c>;
+/// mint + revoke over <c>/identity/pat</c>.
+/// The parent caller authenticates as Bearer with its OWN PAT. Envelope <c>{"Succeeded","Result","Code","Message"}</c>;
 /// PatIssueResponse <c>{"Token","KeyId","ExpiresAtUtc"}</c>.
 /// </summary>
 public sealed class PatLeaseClient : IPatLeaseClient
